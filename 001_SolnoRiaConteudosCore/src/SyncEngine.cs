@@ -186,7 +186,8 @@ public sealed class SyncEngine
             {
                 try
                 {
-                    await _client.DownloadAsync(item.E.Path, item.Local,
+                    current = item.E.Name;
+                    await _client.DownloadAsync(item.E, item.Local,
                         position => { positions[item.E.Path] = position; Interlocked.Exchange(ref doneBytes, positions.Values.Sum()); Report("Baixando…"); }, token);
                     Interlocked.Increment(ref downloaded);
                 }
@@ -202,6 +203,8 @@ public sealed class SyncEngine
             // leaving a partial file.
             result.Bytes = todo.Where(t => File.Exists(t.Local)).Sum(t => t.E.Size);
             foreach (var f in failures) result.Failures.Add(f);
+            // O índice passa a listar tudo que este sync trouxe ou já encontrou em dia.
+            index.UnionWith(wanted.Where(File.Exists));
 
             // espelha remoção: só entre as pastas que ESTE sync gerencia, nunca apaga o resto do PC
             if (options.DeleteRemoved && result.Failures.Count == 0)
