@@ -9,8 +9,6 @@ namespace SolnoRia.Conteudos.App;
 /// </summary>
 public partial class App : Application
 {
-    private Forms.NotifyIcon? _tray;
-
     protected override void OnStartup(StartupEventArgs e)
     {
         base.OnStartup(e);
@@ -20,18 +18,18 @@ public partial class App : Application
         // The setting defaults to true, and Set otherwise runs only when the box is toggled.
         StartupRegistration.Set(vm.StartWithWindows);
 
-        _tray = new Forms.NotifyIcon
+        var tray = new Forms.NotifyIcon
         {
             Icon = System.Drawing.SystemIcons.Application,
             Text = "SolnoRia Conteúdos",
             ContextMenuStrip = new Forms.ContextMenuStrip(),
             Visible = true,
         };
-        _tray.ContextMenuStrip.Items.Add("Abrir", null, (_, _) => { window.Show(); window.Activate(); });
-        _tray.ContextMenuStrip.Items.Add("Sair", null, (_, _) => { window.ReallyClose = true; window.Close(); });
-        vm.Notify += (title, text) => _tray.ShowBalloonTip(5000, title, text, Forms.ToolTipIcon.Info);
+        tray.ContextMenuStrip.Items.Add("Abrir", null, (_, _) => { window.Show(); window.Activate(); });
+        tray.ContextMenuStrip.Items.Add("Sair", null, (_, _) => { window.ReallyClose = true; window.Close(); });
+        vm.Notify += (title, text) => tray.ShowBalloonTip(5000, title, text, Forms.ToolTipIcon.Info);
         // Hiding keeps the app alive; only a window that really closes ends it.
-        window.Closed += (_, _) => { _tray.Dispose(); Shutdown(); };
+        window.Closed += (_, _) => { tray.Dispose(); Shutdown(); };
 
         if (!e.Args.Contains("--background")) window.Show();
     }

@@ -19,10 +19,9 @@ public sealed class StubServer : IDisposable
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
         listener.Stop();
 
-        var script = Path.Combine(RepoRoot(), "stubs", "nextcloud-webdav.sh");
         _process = Process.Start(new ProcessStartInfo("bash")
         {
-            ArgumentList = { script, Folder, User, Password, port.ToString() },
+            ArgumentList = { Script(), Folder, User, Password, port.ToString() },
             RedirectStandardError = true, RedirectStandardOutput = true,
         })!;
         _process.BeginErrorReadLine();
@@ -52,11 +51,14 @@ public sealed class StubServer : IDisposable
         return file;
     }
 
-    private static string RepoRoot()
+    /// <summary>stubs/nextcloud-webdav.sh, found upwards from the test's output folder.</summary>
+    private static string Script()
     {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "stubs", "nextcloud-webdav.sh"))) dir = dir.Parent!;
-        return dir.FullName;
+        for (var dir = new DirectoryInfo(AppContext.BaseDirectory); ; dir = dir.Parent!)
+        {
+            var script = Path.Combine(dir.FullName, "stubs", "nextcloud-webdav.sh");
+            if (File.Exists(script)) return script;
+        }
     }
 
     public void Dispose()
