@@ -188,10 +188,10 @@ public sealed class SyncEngine
                 {
                     current = item.E.Name;
                     await _client.DownloadAsync(item.E, item.Local,
-                        position => { positions[item.E.Path] = position; Interlocked.Exchange(ref doneBytes, positions.Values.Sum()); Report("Baixando…"); }, token);
+                        position => { lock (positions) { positions[item.E.Path] = position; Interlocked.Exchange(ref doneBytes, positions.Values.Sum()); } Report("Baixando…"); }, token);
                     Interlocked.Increment(ref downloaded);
                 }
-                catch (Exception ex) when (ex is WebDavException or IOException)
+                catch (Exception ex) when (ex is WebDavException or IOException or UnauthorizedAccessException)
                 {
                     failures.Add(new SyncFailure(item.E.Path, ex.Message));
                 }
@@ -226,7 +226,7 @@ public sealed class SyncEngine
                         // A file already gone is still removed from the index and counted as
                         // deleted.
                         try { if (File.Exists(local)) File.Delete(local); index.Remove(local); result.Deleted++; }
-                        catch (IOException) { /* em uso: fica para a próxima rodada */ }
+                        catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { /* em uso ou protegido: fica para a próxima rodada */ }
                     }
                 }
             }
