@@ -138,8 +138,7 @@ public sealed partial class MainViewModel : ObservableObject
         var expand = Environment.GetEnvironmentVariable("SOLNORIA_CONTEUDOS_EXPAND");
         if (!string.IsNullOrEmpty(expand))
         {
-            var cat = Categories.FirstOrDefault(c => c.Name == expand);
-            cat?.GetType().GetProperty("IsExpanded")?.SetValue(Categories.First(c => c.Name == expand), true);
+            Categories.FirstOrDefault(c => c.Name == expand)?.IsExpanded = true;
         }
         // Checking right away lets a due download start at launch instead of after the first
         // 30-second tick.
@@ -349,7 +348,7 @@ public sealed partial class MainViewModel : ObservableObject
                 ProgramFolders = _settings.ProgramFolders(),
                 DeleteRemoved = _settings.DeleteRemoved,
                 Flat = _settings.FlatFolder,
-                FlatFolderName = "Programação automática",
+                FlatFolderName = AppSettings.FlatFolderName,
                 Parallel = _settings.Parallel
             };
             var result = await engine.RunAsync(options, progress, _cts.Token);
@@ -451,13 +450,13 @@ public sealed partial class MainViewModel : ObservableObject
             : "Ainda não baixou";
         // "Pending" is shown when a schedule exists, no run is active and the schedule is already
         // due.
-        var next2 = next.HasValue && !IsSyncing && _settings.IsDue(DateTime.Now)
+        var nextText = next.HasValue && !IsSyncing && _settings.IsDue(DateTime.Now)
             ? "Download automático pendente (começa em instantes)"
             : next.HasValue
                 ? "Próximo download automático: " + (next.Value.Date == DateTime.Today ? "hoje" : "amanhã") + " às " + next.Value.ToString("HH:mm")
                 : "Download automático desligado";
         // The footer is empty while logged out.
-        FooterText = IsLoggedIn ? last + "  ·  " + next2 : "";
+        FooterText = IsLoggedIn ? last + "  ·  " + nextText : "";
     }
 
     partial void OnIsLoggedInChanged(bool value) => OnPropertyChanged(nameof(LoginVisibility));
