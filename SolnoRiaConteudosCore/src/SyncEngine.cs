@@ -124,11 +124,9 @@ public sealed class SyncEngine
             progress?.Report(new SyncProgress("Consultando o servidor…", null, 0, 0, 0, 0, 0));
             // Só as categorias e as pastas de programação marcadas entram, sem repetição.
             var remoteFiles = new List<RemoteEntry>();
-            var catScopes = options.Categories.ToList();
-            var progScopes = options.ProgramFolders.ToList();
             // The union is distinct, so a folder picked both as category and program folder is
             // listed only once.
-            var scopes = catScopes.Concat(progScopes).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
+            var scopes = options.Categories.Concat(options.ProgramFolders).Distinct(StringComparer.OrdinalIgnoreCase).ToList();
             foreach (var scope in scopes)
             {
                 ct.ThrowIfCancellationRequested();
